@@ -72,7 +72,7 @@ public static class MacFileBrowser
 
         return outPath;
     }
-    public static string[] OpenImageFilePanel(string title, string dir)
+    public static string[] OpenImageFilePanel(string title, string dir = "")
     {
         string extension = "txt";
         string script =
@@ -108,7 +108,7 @@ public static class MacFileBrowser
         }
         return paths.ToArray();
     }
-    public static string[] OpenFontFilePanel(string title, string dir)
+    public static string[] OpenFontFilePanel(string title, string dir = "")
     {
         string script =
             $"set chosenFiles to choose file with prompt \"{SanitizeForScript(title)}\" with multiple selections allowed\n" +
