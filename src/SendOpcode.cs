@@ -85,7 +85,7 @@ public class SendOpcode : MonoBehaviour
     public void AddOpcodeEndFunc()
     {
         //Write to the coding editor
-        CodeInput.text += "ENDFUNC";
+        CodeInput.text += "ENDFUNC\n";
     }
 
 }
