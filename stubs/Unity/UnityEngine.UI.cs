@@ -71,7 +71,7 @@ namespace UnityEngine.UI
     using UnityEngine.Events;
     using UnityEngine.EventSystems;
 
-    public class Graphic : Behaviour
+    public class Graphic : MonoBehaviour
     {
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
@@ -85,7 +85,7 @@ namespace UnityEngine.UI
         public Texture texture { get; set; }
     }
 
-    public class Selectable : Behaviour
+    public class Selectable : MonoBehaviour
     {
         public bool interactable { get; set; } = true;
 
