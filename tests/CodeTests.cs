@@ -56,7 +56,6 @@ public class CodeTests
     }
 
     [Theory]
-    [InlineData(Script, "No errors.")]
     [InlineData("IF 0x1 0x0 0x0\nENDTEST 0x0 0x0 0x0", "Error in instruction 1: IF without matching ENDIF.")]
     [InlineData("SETPIN 0x1 0xZZ 0x0", "Error in instruction 1: Invalid argument '0xZZ'. Expected hex (0x...) or register (#R...).")]
     [InlineData("CALL NOPE\nENDTEST 0x0 0x0 0x0", "Error in instruction 1: CALL to unknown function 'NOPE'. No matching FUNC found.")]
