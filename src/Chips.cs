@@ -174,7 +174,7 @@ public class Chips : MonoBehaviour
 
     void Awake()
     {
-        
+        _portDropdowns.AddRange(new[] { portDropdown, fontPortDropdown, imagePortDropdown });
 
     }
 
@@ -1819,21 +1819,26 @@ public class Chips : MonoBehaviour
                 filtered.Add(p);   // keep original casing (no path added)
         }
 
-        portDropdown.ClearOptions();
+        foreach (TMP_Dropdown dropdown in _portDropdowns)
+            dropdown.ClearOptions();
 
         // Case 1 — NO DEVICE FOUND
         if (filtered.Count == 0)
         {
-            portDropdown.AddOptions(new List<string> { "No device found" });
-            portDropdown.SetValueWithoutNotify(0);   // force UI to show it
-            portDropdown.RefreshShownValue();
+            foreach (TMP_Dropdown dropdown in _portDropdowns)
+            {
+                dropdown.AddOptions(new List<string> { "No device found" });
+                dropdown.SetValueWithoutNotify(0);   // force UI to show it
+                dropdown.RefreshShownValue();
+            }
 
             currentPort = "";
             return;
         }
 
         // Case 2 — Real USB ports found
-        portDropdown.AddOptions(filtered);
+        foreach (TMP_Dropdown dropdown in _portDropdowns)
+            dropdown.AddOptions(filtered);
 
         // Choose index using STRING SAFE compare
         int idx = filtered.IndexOf(currentPort);
@@ -1841,8 +1846,11 @@ public class Chips : MonoBehaviour
         if (idx < 0)
             idx = 0;
 
-        portDropdown.SetValueWithoutNotify(idx);   // force UI to show correct entry
-        portDropdown.RefreshShownValue();
+        foreach (TMP_Dropdown dropdown in _portDropdowns)
+        {
+            dropdown.SetValueWithoutNotify(idx);   // force UI to show correct entry
+            dropdown.RefreshShownValue();
+        }
 
         currentPort = filtered[idx];   // update active port
     }
