@@ -128,6 +128,9 @@ public sealed class Host
     {
         if (name == "Clipboard") return GUIUtility.systemCopyBuffer;
         GameObject go = Scene.Find(name) ?? throw new ArgumentException($"no object named '{name}'");
+        if (go.GetComponent<ListBox>() is ListBox box)
+            return string.Join(", ", box.contentParent.Cast<Transform>()
+                .Select(t => (t.gameObject == box.SelectedItem ? "*" : "") + t.GetComponentInChildren<TMP_Text>().text));
         if (go.GetComponent<TMP_InputField>() is TMP_InputField field) return field.text;
         if (go.GetComponent<TMP_Text>() is TMP_Text label) return label.text;
         if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown d) return $"{d.options.ElementAtOrDefault(d.value)?.text} of [{string.Join(", ", d.options.Select(o => o.text))}]";
