@@ -7,7 +7,7 @@ using Xunit;
 // The chip code compiler, its reverse, and the checker's rules.
 public class CodeTests
 {
-    const string Script =
+    public const string Script =
         "DIM LED 0x5\n" +
         "SETPIN LED #R2 0x1A\n" +
         "CALL BLINK\n" +
@@ -15,6 +15,14 @@ public class CodeTests
         "FUNC BLINK\n" +
         "LEDON LED 0x0 0x0\n" +
         "ENDFUNC";
+
+    public static readonly byte[] ScriptCode = Words(
+        0x01, 0x5, 0x80000002, 0x1A,        // SETPIN with the DIM value and register #R2
+        0xC3, 0x4, 0x0, 0x0,                // CALL to instruction 4
+        0xF0, 0x0, 0x0, 0x0,                // ENDTEST
+        0xC1, 0x4E494C42, 0x4B, 0x0,        // FUNC with "BLINK" packed
+        0x6C, 0x5, 0x0, 0x0,                // LEDON
+        0xC2, 0x0, 0x0, 0x0);               // ENDFUNC, args padded
 
     static T Make<T>() where T : Component => new GameObject(typeof(T).Name).AddComponent<T>();
 
@@ -25,20 +33,12 @@ public class CodeTests
         return field;
     }
 
-    static byte[] Words(params uint[] words) => words.SelectMany(BitConverter.GetBytes).ToArray();
+    public static byte[] Words(params uint[] words) => words.SelectMany(BitConverter.GetBytes).ToArray();
 
     [Fact]
     public void CompilesDimFuncCallRegistersAndHexIntoSixteenByteWords()
     {
-        byte[] code = Make<Chips>().GetCodeBytes(Field(Script));
-
-        Assert.Equal(Words(
-            0x01, 0x5, 0x80000002, 0x1A,        // SETPIN with the DIM value and register #R2
-            0xC3, 0x4, 0x0, 0x0,                // CALL to instruction 4
-            0xF0, 0x0, 0x0, 0x0,                // ENDTEST, args padded
-            0xC1, 0x4E494C42, 0x4B, 0x0,        // FUNC with "BLINK" packed
-            0x6C, 0x5, 0x0, 0x0,                // LEDON
-            0xC2, 0x0, 0x0, 0x0), code);        // ENDFUNC
+        Assert.Equal(ScriptCode, Make<Chips>().GetCodeBytes(Field(Script)));
     }
 
     [Fact]

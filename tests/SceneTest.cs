@@ -3,9 +3,12 @@ public abstract class SceneTest
 {
     readonly StringWriter output = new StringWriter();
 
-    protected SceneTest() => Host = new Host(output);
+    protected SceneTest() => Reload();
 
-    protected Host Host { get; }
+    protected Host Host { get; private set; }
+
+    // Loads the scene anew, as starting the app again would.
+    protected void Reload() => Host = new Host(output);
 
     // What the host printed for these actions.
     protected string Run(params string[] actions)
