@@ -60,6 +60,7 @@ public class ListBox : MonoBehaviour
     {
         if (SelectedItem == null) return;
 
+        SelectedItem.transform.SetParent(null);   // Destroy waits for the frame's end; leave the list now
         Destroy(SelectedItem);
         SelectedItem = null;
     }
