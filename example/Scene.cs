@@ -178,9 +178,14 @@ public sealed class Scene
         Transform palette = Ui("Palette", screen, -500, 400, 900, 240).transform;
         var mnemonics = (IEnumerable<string>)typeof(DisplayOpcodeColorizer).GetField("Opcodes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         int slot = 0;
+        Button Slot(string label, UnityAction onClick)
+        {
+            int i = slot++;
+            return Button(label, palette, onClick, -405 + i % 10 * 90, 105 - i / 10 * 30);
+        }
         foreach (string op in mnemonics.Where(op => op != "FUNC" && op != "CALL" && op != "ENDFUNC"))
         {
-            Button button = Button(op, palette, null, -405 + slot % 10 * 90, 105 - slot / 10 * 30);
+            Button button = Slot(op, null);
             var add = button.gameObject.AddComponent<AddOpcode>();
             add.Args_Panel = argsPanel;
             add.args_p = args;
@@ -191,11 +196,10 @@ public sealed class Scene
             (add.arg1Label, add.arg2Label, add.arg3Label) = (argLabels[0], argLabels[1], argLabels[2]);
             button.onClick.AddListener(add.OnClick);
             button.gameObject.AddComponent<TooltipTrigger>().tooltipText = op + " a b c";
-            slot++;
         }
         foreach (string op in new[] { "FUNC", "CALL" })
         {
-            Button button = Button(op, palette, null, -405 + slot % 10 * 90, 105 - slot / 10 * 30);
+            Button button = Slot(op, null);
             var add = button.gameObject.AddComponent<AddFunction>();
             add.funcs_Panel = funcsPanel;
             add.funcs_p = funcs;
@@ -205,9 +209,8 @@ public sealed class Scene
             add.arg1 = "Function name";
             add.arg1Label = funcLabel;
             button.onClick.AddListener(add.OnClick);
-            slot++;
         }
-        Button("ENDFUNC", palette, sendFunc.AddOpcodeEndFunc, -405 + slot % 10 * 90, 105 - slot / 10 * 30);
+        Slot("ENDFUNC", sendFunc.AddOpcodeEndFunc);
     }
 
     TMP_Dropdown BuildFonts(Transform screen)
