@@ -48,9 +48,9 @@ namespace TMPro
 
     public class TMP_InputField : Selectable
     {
-        public enum CharacterValidation { None, Digit, Integer, Decimal, Alphanumeric, Name, EmailAddress }
+        public enum CharacterValidation { None }
 
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum ContentType { Standard }
 
         public delegate char OnValidateInput(string text, int charIndex, char addedChar);
 
@@ -134,8 +134,6 @@ namespace TMPro
         public class OptionData
         {
             public string text { get; set; }
-
-            public OptionData() { }
 
             public OptionData(string text) => this.text = text;
         }

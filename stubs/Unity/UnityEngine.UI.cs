@@ -60,10 +60,7 @@ namespace UnityEngine.EventSystems
         void OnPointerClick(PointerEventData eventData);
     }
 
-    public class PointerEventData
-    {
-        public Vector2 position = Input.mousePosition;
-    }
+    public class PointerEventData { }
 }
 
 namespace UnityEngine.UI

@@ -400,7 +400,7 @@ namespace UnityEngine
         public static string systemCopyBuffer { get; set; } = "";
     }
 
-    public enum KeyCode { None = 0, Escape = 27 }
+    public enum KeyCode { Escape = 27 }
 
     public static class Input
     {
@@ -411,7 +411,6 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time => Player.time;
         public static float unscaledDeltaTime => Player.deltaTime;
     }
 
