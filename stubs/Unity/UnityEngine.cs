@@ -435,6 +435,7 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class TextAreaAttribute : Attribute { }
+
     public struct Vector2
     {
         public float x;
