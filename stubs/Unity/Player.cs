@@ -195,21 +195,13 @@ namespace UnityEngine
         static void PointerEvents()
         {
             var now = new HashSet<IPointerEnterHandler>(Live()
-                .Where(go => go.transform is RectTransform rt && RectTransformUtility.RectangleContainsScreenPoint(rt, mouse, null) && !BlocksRaycasts(go))
+                .Where(go => go.transform is RectTransform rt && RectTransformUtility.RectangleContainsScreenPoint(rt, mouse, null) && !CanvasGroup.OffAbove(go.transform, g => g.blocksRaycasts))
                 .SelectMany(go => go.components.OfType<IPointerEnterHandler>()));
             foreach (IPointerExitHandler h in hovered.Where(h => !now.Contains(h)).OfType<IPointerExitHandler>())
                 Safely(() => h.OnPointerExit(new PointerEventData()));
             foreach (IPointerEnterHandler h in now.Where(h => !hovered.Contains(h)))
                 Safely(() => h.OnPointerEnter(new PointerEventData()));
             hovered = now;
-        }
-
-        static bool BlocksRaycasts(GameObject go)
-        {
-            for (Transform t = go.transform; t != null; t = t.parent)
-                if (t.GetComponent<CanvasGroup>() is CanvasGroup g && !g.blocksRaycasts)
-                    return true;
-            return false;
         }
 
         internal static void Destroy(Object obj)

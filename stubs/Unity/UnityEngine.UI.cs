@@ -87,13 +87,7 @@ namespace UnityEngine.UI
         public bool interactable { get; set; } = true;
 
         // As in Unity, a CanvasGroup above that is not interactable makes the control not interactable.
-        public bool IsInteractable()
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-                if (t.GetComponent<CanvasGroup>() is CanvasGroup g && !g.interactable)
-                    return false;
-            return interactable;
-        }
+        public bool IsInteractable() => interactable && !CanvasGroup.OffAbove(transform, g => g.interactable);
     }
 
     public class Button : Selectable, IPointerClickHandler

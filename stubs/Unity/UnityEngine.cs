@@ -342,6 +342,15 @@ namespace UnityEngine
         public float alpha { get; set; } = 1;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
+
+        // Whether a group on this transform or above it has the setting off; groups combine so in Unity.
+        internal static bool OffAbove(Transform t, Func<CanvasGroup, bool> setting)
+        {
+            for (; t != null; t = t.parent)
+                if (t.GetComponent<CanvasGroup>() is CanvasGroup g && !setting(g))
+                    return true;
+            return false;
+        }
     }
 
     public enum TextureFormat { RGBA32 = 4 }
