@@ -49,9 +49,9 @@ public sealed class Host
         {
             switch (words[0])
             {
-                case "type": Get<TMP_InputField>(name).text = text.Replace("\\n", "\n"); break;
+                case "type": Script(Get<TMP_InputField>(name), f => f.text = text.Replace("\\n", "\n")); break;
                 case "pick": Pick(Get<TMP_Dropdown>(name), text); break;
-                case "toggle": Get<Toggle>(name).isOn = text == "on"; break;
+                case "toggle": Script(Get<Toggle>(name), t => t.isOn = text == "on"); break;
                 case "click": Click(rest); break;
                 case "hover": Point(Get<RectTransform>(name)); break;
                 case "rightclick": Point(Get<RectTransform>(name)); Player.PressMouse(1); break;
@@ -67,11 +67,14 @@ public sealed class Host
             output.WriteLine("? " + e.Message);
             return;
         }
-        catch (Exception e)
-        {
-            Debug.LogException(e);
-        }
         Frame();
+    }
+
+    // Runs the scripts' code that an input event calls; as in Unity, an exception is logged and play goes on.
+    static void Script<T>(T target, Action<T> act)
+    {
+        try { act(target); }
+        catch (Exception e) { Debug.LogException(e); }
     }
 
     T Get<T>(string name)
@@ -96,7 +99,8 @@ public sealed class Host
     static void Pick(TMP_Dropdown dropdown, string option)
     {
         int index = dropdown.options.FindIndex(o => o.text == option);
-        dropdown.value = index >= 0 ? index : throw new ArgumentException($"no option '{option}'");
+        if (index < 0) throw new ArgumentException($"no option '{option}'");
+        Script(dropdown, d => d.value = index);
     }
 
     static void Select(TMP_InputField field, string range)
@@ -115,7 +119,7 @@ public sealed class Host
         Button button = buttons.LastOrDefault(b => b.IsInteractable()) ?? throw new ArgumentException($"'{label}' is not interactable");
         Point(button.GetComponent<RectTransform>());
         Player.PressMouse(0);
-        button.OnPointerClick(new PointerEventData());
+        Script(button, b => b.OnPointerClick(new PointerEventData()));
     }
 
     static void Point(RectTransform rect)
