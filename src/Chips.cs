@@ -1323,6 +1323,12 @@ public class Chips : MonoBehaviour
                 continue;
 
             string[] tokens = cleaned.Split(' ');
+            if (Regex.IsMatch(tokens[0], "^(DIM|FUNC|CALL|ENDFUNC)$", RegexOptions.IgnoreCase))
+            {
+                normalized.AppendLine(cleaned); // a name and a value, a name, or nothing: not padded
+                continue;
+            }
+
             string[] args = new string[4];
 
             for (int i = 0; i < 4; i++)

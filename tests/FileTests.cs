@@ -22,16 +22,20 @@ public class FileTests : SceneTest
     [Fact]
     public void SavesTheChipAsAChipFile()
     {
-        Answer(Path.Combine(dir, "mine"));
+        Answer(Path.Combine(dir, "mine"), Path.Combine(dir, "mine.chip"));
         Run("type ChipName 555", "pick Pins 8", "pick Type 2", "pick Image 4", "type String0 Timer", "type String7 last",
-            "type Code LEDON 0x1 0x0 0x0\\nENDTEST 0x0 0x0 0x0");
+            "type Code DIM LEDX 0x5\\nLEDON  LEDX 0x0 0x0\\nCALL BLINK\\nENDTEST 0x0 0x0 0x0\\nFUNC BLINK\\nLEDOFF 0x1\\nENDFUNC");
 
         Assert.Contains($"modal: Saved chip file:\n{dir}/mine.chip", Run("click Save File"));
         Assert.Equal(
             "[chipfile]\ntype = single\n\n[chips]\n\n---\n\n" +
             "[meta]\n\nname = 555\npins = 8\ntype = 2\nimageIndex = 4\n\n" +
-            "[code]\n\nLEDON 0x1 0x0 0x0\nENDTEST 0x0 0x0 0x0\n\n" +
+            "[code]\n\nDIM LEDX 0x5\nLEDON LEDX 0x0 0x0\nCALL BLINK\nENDTEST 0x0 0x0 0x0\nFUNC BLINK\nLEDOFF 0x1 0x00 0x00\nENDFUNC\n\n" +
             "[strings]\n\n0=Timer\n1=\n2=\n3=\n4=\n5=\n6=\n7=last\n\n[ENDCHIPS]\n", File.ReadAllText(Path.Combine(dir, "mine.chip")));
+
+        // Only instructions are padded to three arguments: the saved file opens and checks clean.
+        Run("click OK", "click Import Files", "click OK", "click mine.chip", "click Open File", "click OK", "click Check");
+        Assert.Equal("No errors.", Show("ErrorStatus"));
     }
 
     [Fact]
