@@ -1868,6 +1868,7 @@ public class Chips : MonoBehaviour
 
     public void OnPortChanged(int index)
     {
+        Disconnect();
         currentPort = portDropdown.options[index].text;
     }
 

@@ -132,7 +132,8 @@ public class TesterTests : SceneTest
     {
         using (Tester.PlugSecond("tty.usbmodemVETUS2", uploadMode: false))
         {
-            Run("click Refresh Ports", "pick Port /dev/tty.usbmodemVETUS2", "click Disconnect");
+            // picked after the first tester's port was opened
+            Run("click Firmware", "click OK", "click Refresh Ports", "pick Port /dev/tty.usbmodemVETUS2");
 
             Assert.Contains("modal: Device is NOT in upload mode.\nEnable upload mode on the PCB first.",
                 Run(TypeChip().Append("click Upload Chip").ToArray()));
