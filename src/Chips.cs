@@ -2606,7 +2606,7 @@ public class Chips : MonoBehaviour
         var r = WaitForResponse(seq, new byte[] { RESP_CHIP_CODE }, 4000);
 
         // if header failed we can't trust codeSize -> do NOT allocate
-        if (r.Payload == null || r.Payload.Length < 2)
+        if (r.Type == ResponseType.Fail || r.Payload == null || r.Payload.Length < 2)
             return null;
 
         int codeSize = r.Payload[0] | (r.Payload[1] << 8);
@@ -2626,11 +2626,11 @@ public class Chips : MonoBehaviour
 
             var resp = WaitForResponse(s, new byte[] { RESP_CHIP_CODE }, 4000);
 
-            if (resp.Payload == null || resp.Payload.Length == 0)
+            if (resp.Type == ResponseType.Fail || resp.Payload == null || resp.Payload.Length < 2)
                 break;
 
-            // at most 48 data bytes per chunk, only what's missing
-            int toCopy = Mathf.Min(codeSize - buf.Count, 48);
+            // at most 48 data bytes per chunk, only what's missing, and only what came before the CRC
+            int toCopy = Mathf.Min(Mathf.Min(codeSize - buf.Count, 48), resp.Payload.Length - 1);
 
             for (int i = 0; i < toCopy; i++)
                 buf.Add(resp.Payload[i]);

@@ -66,7 +66,17 @@ public class TesterTests : SceneTest
 
         Assert.Equal(("7400", "14", "1", "3", "Quad NAND", "Gate A"),
             (Show("ChipName"), Show("Pins")[..2], Show("Type")[..1], Show("Image")[..1], Show("String0"), Show("String1")));
-        Assert.Equal("SETPIN 0x5 0x80000002 0x1A\nCALL BLINK\nENDTEST 0x0 0x0 0x0\nFUNC BLINK\nLEDON 0x5 0x0 0x0\nENDFUNC", Show("Code"));
+        string code = "SETPIN 0x5 0x80000002 0x1A\nCALL BLINK\nENDTEST 0x0 0x0 0x0\nFUNC BLINK\nLEDON 0x5 0x0 0x0\nENDFUNC";
+        Assert.Equal(code, Show("Code"));
+
+        // A tester that sends the code in smaller chunks gives the same code back.
+        using (Tester.PlugSecond("tty.usbmodemVETUS2", uploadMode: true, codeChunk: 20))
+        {
+            Run("click Refresh Ports", "pick Port /dev/tty.usbmodemVETUS2");
+            SaveChips("7400");
+            Run("type Code x", "click Get Chips", "click 7400", "click Load Chip");
+            Assert.Equal(code, Show("Code"));
+        }
     }
 
     [Fact]

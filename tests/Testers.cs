@@ -29,14 +29,14 @@ public static class Tester
     }
 
     // Plugs in a second tester stand-in on its own pty pair, listed beside the first as
-    // stubs/run lists that one, with the upload switch as given.
-    public static IDisposable PlugSecond(string port, bool uploadMode)
+    // stubs/run lists that one, with the upload switch and code chunk size as given.
+    public static IDisposable PlugSecond(string port, bool uploadMode, int codeChunk = 48)
     {
         string dir = Directory.CreateTempSubdirectory().FullName;
         var relay = Process.Start("socat", $"pty,raw,echo=0,link={dir}/device pty,raw,echo=0,link={dir}/host");
         while (!File.Exists($"{dir}/device") || !File.Exists($"{dir}/host"))
             Thread.Sleep(20);
-        var device = Process.Start(new ProcessStartInfo("dotnet", $"VetusDevice.dll {dir}/device --upload-mode {(uploadMode ? "on" : "off")}")
+        var device = Process.Start(new ProcessStartInfo("dotnet", $"VetusDevice.dll {dir}/device --upload-mode {(uploadMode ? "on" : "off")} --code-chunk {codeChunk}")
         {
             WorkingDirectory = AppContext.BaseDirectory,
             RedirectStandardOutput = true

@@ -1,7 +1,7 @@
 // Stand-in for the Vetus chip tester, the device end of the serial link. It answers every command
 // that the client sends (read off src/Chips.cs and src/ImageUpload.cs), keeps chips, images and
 // fonts in memory while it runs, and prints one line per command.
-// Usage: VetusDevice SERIAL-PATH [--upload-mode off]
+// Usage: VetusDevice SERIAL-PATH [--upload-mode off] [--code-chunk N]
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
@@ -12,10 +12,11 @@ static class Program
 {
     static void Main(string[] args)
     {
-        bool uploadMode = !(args.Length > 2 && args[1] == "--upload-mode" && args[2] == "off");
+        string Option(string name) => Array.IndexOf(args, name) is int i and > 0 && i + 1 < args.Length ? args[i + 1] : null;
+        bool uploadMode = Option("--upload-mode") != "off";
         using var port = new SerialPort(args[0], 115200) { ReadTimeout = SerialPort.InfiniteTimeout };
         port.Open();
-        var tester = new Tester(uploadMode);
+        var tester = new Tester(uploadMode, int.Parse(Option("--code-chunk") ?? "48"));
         Console.WriteLine($"tester on {args[0]}, upload mode {(uploadMode ? "on" : "off")}");
         var frame = new List<byte>();
         while (true)
@@ -112,6 +113,7 @@ sealed class Tester
     static readonly byte[] Version = { 0, 2, 4, 1 };   // [0][build][minor][major]: 1.4.2
 
     readonly bool uploadMode;
+    readonly int codeChunk;   // code bytes a chunk, at most the 48 the client takes
     readonly List<Chip> chips = new List<Chip>();
     readonly Dictionary<string, byte[]> images = new Dictionary<string, byte[]>();
     readonly Dictionary<string, byte[]> fonts = new Dictionary<string, byte[]>();
@@ -126,7 +128,7 @@ sealed class Tester
     Chip codeChip;
     int codeSent;
 
-    public Tester(bool uploadMode) => this.uploadMode = uploadMode;
+    public Tester(bool uploadMode, int codeChunk) => (this.uploadMode, this.codeChunk) = (uploadMode, codeChunk);
 
     public static string Text(byte[] bytes, int offset, int length) =>
         Encoding.ASCII.GetString(bytes, offset, length).Split('\0')[0];
@@ -209,7 +211,7 @@ sealed class Tester
             case 0xD7:
                 if (p.SequenceEqual(Next) && codeChip != null)
                 {
-                    byte[] chunk = codeChip.Code.Skip(codeSent).Take(48).ToArray();
+                    byte[] chunk = codeChip.Code.Skip(codeSent).Take(codeChunk).ToArray();
                     codeSent += chunk.Length;
                     Console.WriteLine($"code of '{codeChip.Name}': {codeSent}/{codeChip.Code.Length} bytes");
                     return Reply(0xBD, seq, chunk);
