@@ -848,7 +848,7 @@ public class Chips : MonoBehaviour
             }
             catch
             {
-                return new Response { Type = ResponseType.Timeout, Seq = seq, Payload = new byte[0] };
+                continue; // empty or broken frame: read on
             }
 
             if (frame.Length < 3)
