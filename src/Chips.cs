@@ -1097,6 +1097,7 @@ public class Chips : MonoBehaviour
             return;
         }
 
+        int added = 0;
         foreach (var p in paths)
         {
             if (string.IsNullOrWhiteSpace(p)) continue;
@@ -1104,12 +1105,13 @@ public class Chips : MonoBehaviour
             if (importedPaths.Contains(p)) continue;
 
             importedPaths.Add(p);
+            added++;
              
             string fileName = Path.GetFileName(p);
             listBox.AddItem(fileName, p);  // store full path
         }
 
-        ShowModal($"{paths.Length} file(s) added.");
+        ShowModal($"{added} file(s) added.");
     }
     
 
