@@ -2243,6 +2243,7 @@ public class Chips : MonoBehaviour
         switch (resp.Type)
         {
             case ResponseType.Done:
+                GetChipNames();
                 ShowModal("Chip erased");
                 break;
 
