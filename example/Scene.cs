@@ -220,11 +220,11 @@ public sealed class Scene
         upload.modalParent = screen.gameObject;
         upload.portDropdown = Dropdown("FontPort", screen);
         upload.fontPathInput = Field<TMP_InputField>("FontPath", screen);
-        upload.nameInput = upload.fontNameInput = Field<TMP_InputField>("FontName", screen);
-        upload.widthInput = upload.fontWidthInput = Field<TMP_InputField>("FontWidth", screen);
-        upload.heightInput = upload.fontHeightInput = Field<TMP_InputField>("FontHeight", screen);
-        upload.sizeInput = upload.fontSizeInput = Field<TMP_InputField>("FontSize", screen);
-        upload.codeInput = upload.fontDataInput = Field<TMP_InputField>("FontData", screen);
+        upload.fontNameInput = Field<TMP_InputField>("FontName", screen);
+        upload.fontWidthInput = Field<TMP_InputField>("FontWidth", screen);
+        upload.fontHeightInput = Field<TMP_InputField>("FontHeight", screen);
+        upload.fontSizeInput = Field<TMP_InputField>("FontSize", screen);
+        upload.fontDataInput = Field<TMP_InputField>("FontData", screen);
         Button("Choose Font", screen, upload.OnChooseFontFile);
         Button("Clean Font", screen, upload.OnCleanFontData);
         Button("Upload Font", screen, upload.UploadFont);

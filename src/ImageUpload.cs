@@ -562,9 +562,9 @@ public class ImageUpload : MonoBehaviour
 
     public void OnCleanFontData()
     {
-        string raw = codeInput.text;
+        string raw = fontDataInput.text;
         string cleaned = CleanFontData(raw);
-        codeInput.text = cleaned;
+        fontDataInput.text = cleaned;
     }
 
     private byte[] BuildFontMetadata(string name, int width, int height, int dataSize, int glyphs, int bytesEach)
@@ -636,11 +636,11 @@ public class ImageUpload : MonoBehaviour
             ShowModal("Could not open COM port (Access Denied / port in use).");
             return;
         }
-        string name = nameInput.text;
-        int width = int.Parse(widthInput.text);
-        int height = int.Parse(heightInput.text);
+        string name = fontNameInput.text;
+        int width = int.Parse(fontWidthInput.text);
+        int height = int.Parse(fontHeightInput.text);
 
-        string fontText = CleanFontData(codeInput.text);
+        string fontText = CleanFontData(fontDataInput.text);
 
         // Build pixel data by byte
         byte[] fontPixelData = BuildFontPixelBytesFrom(fontText);
