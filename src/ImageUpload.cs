@@ -473,7 +473,7 @@ public class ImageUpload : MonoBehaviour
 
             foreach (string token in tokens)
             {
-                string t = token.Trim();
+                string t = token.Trim().Trim('{', '}').Trim();
 
                 // Must start with 0b
                 if (t.StartsWith("0b"))
@@ -543,7 +543,7 @@ public class ImageUpload : MonoBehaviour
 
             foreach (string t in tokens)
             {
-                string trimmed = t.Trim();
+                string trimmed = t.Trim().Trim('{', '}').Trim();
 
                 // Must start with 0b
                 if (trimmed.StartsWith("0b"))
