@@ -29,7 +29,7 @@ public static class MacFileBrowser
             UseShellExecute = false,
         };
 
-        var proc = Process.Start(startInfo);
+        using var proc = Process.Start(startInfo);
         string result = proc.StandardOutput.ReadToEnd();
         proc.WaitForExit();
 
@@ -37,7 +37,7 @@ public static class MacFileBrowser
             return Array.Empty<string>();
 
         var paths = new List<string>();
-        string[] lines = result.Trim().Split(new[] { '\n', '\r', ',' }, StringSplitOptions.RemoveEmptyEntries);
+        string[] lines = result.Trim().Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
         foreach (var line in lines)
         {
             string p = line.Trim();
@@ -58,7 +58,7 @@ public static class MacFileBrowser
             UseShellExecute = false,
         };
 
-        var proc = Process.Start(startInfo);
+        using var proc = Process.Start(startInfo);
         string result = proc.StandardOutput.ReadToEnd();
         proc.WaitForExit();
 
@@ -91,7 +91,7 @@ public static class MacFileBrowser
             UseShellExecute = false,
         };
 
-        var proc = Process.Start(startInfo);
+        using var proc = Process.Start(startInfo);
         string result = proc.StandardOutput.ReadToEnd();
         proc.WaitForExit();
 
@@ -99,7 +99,7 @@ public static class MacFileBrowser
             return Array.Empty<string>();
 
         var paths = new List<string>();
-        string[] lines = result.Trim().Split(new[] { '\n', '\r', ',' }, StringSplitOptions.RemoveEmptyEntries);
+        string[] lines = result.Trim().Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
         foreach (var line in lines)
         {
             string p = line.Trim();
@@ -126,7 +126,7 @@ public static class MacFileBrowser
             UseShellExecute = false,
         };
 
-        var proc = Process.Start(startInfo);
+        using var proc = Process.Start(startInfo);
         string result = proc.StandardOutput.ReadToEnd();
         proc.WaitForExit();
 

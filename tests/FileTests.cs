@@ -49,7 +49,9 @@ public class FileTests : SceneTest
     [Fact]
     public void ImportsChosenFilesOnceAndRemovesAndClearsThem()
     {
-        Answer(Chip("7400") + "|" + Chip("4017"), Chip("7400"), Chip("7400"), "");
+        string commaFolder = Directory.CreateDirectory(Path.Combine(dir, "chips, old")).FullName;
+        File.Copy(Chip("7400"), Path.Combine(commaFolder, "7400.chip"));
+        Answer(Chip("7400") + "|" + Chip("4017"), Chip("7400"), Chip("7400"), "", Path.Combine(commaFolder, "7400.chip"));
 
         Assert.Contains("modal: 2 file(s) added.", Run("click Import Files", "click OK"));
         Run("click Import Files", "click OK");
@@ -63,6 +65,9 @@ public class FileTests : SceneTest
 
         Assert.Contains("modal: No files selected.", Run("click Clear Files", "click Import Files"));
         Assert.Equal("", Show("Files"));
+
+        Run("click OK", "click Import Files", "click OK");
+        Assert.Equal("7400.chip", Show("Files"));
     }
 
     [Fact]
@@ -100,7 +105,9 @@ public class FileTests : SceneTest
     [Fact]
     public void OpensAnImageFileWithItsPreview()
     {
-        Answer(Path.Combine(Data, "logo.txt"));
+        string commaFolder = Directory.CreateDirectory(Path.Combine(dir, "images, old")).FullName;
+        File.Copy(Path.Combine(Data, "logo.txt"), Path.Combine(commaFolder, "logo.txt"));
+        Answer(Path.Combine(commaFolder, "logo.txt"));
 
         Run("click Images", "click Choose Image");
 
