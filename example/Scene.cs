@@ -103,7 +103,7 @@ public sealed class Scene
         editor.source = code;
         editor.display = display;
         editor.lineNumbersInput = Field<TMP_InputField>("LineNumbers", screen, -30, 0, 60, 600);
-        editor.errorStatus = Label("ErrorStatus", screen, "");
+        editor.errorStatus2 = Field<TMP_InputField>("ErrorStatus", screen);
         editor.displayBackground = Ui("DisplayBackground", screen).AddComponent<Image>();
         editor.numbersBG = Ui("NumbersBackground", screen).AddComponent<Image>();
         editor.darkModeToggle = Toggle("DarkMode", screen);

@@ -933,6 +933,7 @@ public class DisplayOpcodeColorizer : MonoBehaviour
         {
             string msg = "DIM error: " + dimError;
             if (errorStatus) errorStatus.text = msg;
+            if (errorStatus2) errorStatus2.text = msg;
             Debug.LogWarning(msg);
             return;
         }
@@ -943,12 +944,14 @@ public class DisplayOpcodeColorizer : MonoBehaviour
         if (result.ok)
         {
             if (errorStatus) errorStatus.text = "No errors.";
+            if (errorStatus2) errorStatus2.text = "No errors.";
             Debug.Log("Script check: OK");
         }
         else
         {
             string msg = $"Error in instruction {result.instructionNo}: {result.message}";
             if (errorStatus) errorStatus.text = msg;
+            if (errorStatus2) errorStatus2.text = msg;
             Debug.LogWarning(msg);
         }
     }
