@@ -1078,7 +1078,11 @@ public class DisplayOpcodeColorizer : MonoBehaviour
             // Remove DIM lines entirely (don’t pass empty line into validator)
             string strippedForDecision = StripCommentsFromLine(rawLine, ref inComment)?.Trim() ?? "";
             if (strippedForDecision.StartsWith("DIM ", StringComparison.OrdinalIgnoreCase))
+            {
+                // keep a block comment that the DIM line opens, so its next lines stay comment
+                if (inComment) sb.Append(rawLine.Substring(rawLine.LastIndexOf("/*"))).Append('\n');
                 continue;
+            }
 
             // We must preserve comments and whitespace for error reporting.
             // Tokenize the raw line, substitute DIM names while preserving tokens.
