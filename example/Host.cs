@@ -62,7 +62,7 @@ public sealed class Host
                 default: output.WriteLine("? " + Verbs); return;
             }
         }
-        catch (Exception e) when (e is ArgumentException || e is FormatException)
+        catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
         {
             output.WriteLine("? " + e.Message);
             return;
