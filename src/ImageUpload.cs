@@ -1050,13 +1050,8 @@ public class ImageUpload : MonoBehaviour
             }
             catch
             {
-                // Read or parse failure counts as a timeout
-                return new Response
-                {
-                    Type    = ResponseType.Timeout,
-                    Seq     = seq,
-                    Payload = Array.Empty<byte>()
-                };
+                // Read or parse failure: skip that frame and read on until the timeout
+                continue;
             }
 
             if (frame.Length < 3)
