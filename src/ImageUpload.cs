@@ -468,8 +468,8 @@ public class ImageUpload : MonoBehaviour
             // ------------------- DATA SECTION -------------------
             font.rows.Add(line);   // Keep raw rows
 
-            // Now split values separated by commas: {0b00000000, 0b01111110,...}
-            string[] tokens = line.Split(',', StringSplitOptions.RemoveEmptyEntries);
+            // Now split values separated by commas, before any "//" comment: {0b00000000, 0b01111110,...}
+            string[] tokens = line.Split("//")[0].Split(',', StringSplitOptions.RemoveEmptyEntries);
 
             foreach (string token in tokens)
             {

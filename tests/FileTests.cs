@@ -126,7 +126,7 @@ public class FileTests : SceneTest
 
         Run("click Fonts", "click Choose Font");
         Assert.Equal(("tiny", "8", "2", "4"), (Show("FontName"), Show("FontWidth"), Show("FontHeight"), Show("FontSize")));
-        Assert.Equal("{0b00011000, 0b00100100, // A\n0b01111110, 0b10000001}, // B", Show("FontData"));
+        Assert.Equal("{0b00011000, 0b00100100, // A\n0b01111110, 0b10000001} // B", Show("FontData"));
 
         Run("click Clean Font");
         Assert.Equal("00011000\n00100100\n01111110\n10000001", Show("FontData"));
