@@ -62,7 +62,7 @@ public sealed class Host
                 default: output.WriteLine("? " + Verbs); return;
             }
         }
-        catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
+        catch (Exception e) when (e is ArgumentException || e is FormatException)
         {
             output.WriteLine("? " + e.Message);
             return;
@@ -106,6 +106,7 @@ public sealed class Host
     static void Select(TMP_InputField field, string range)
     {
         int[] ends = range.Split(' ').Select(int.Parse).ToArray();
+        if (ends.Length != 2) throw new ArgumentException("select takes two positions, FROM and TO");
         field.selectionAnchorPosition = ends[0];
         field.selectionFocusPosition = ends[1];
     }
