@@ -87,8 +87,7 @@ public class ImageUpload : MonoBehaviour
     }
     public void Connect()
     {
-        int optionNumber = 0;
-        optionNumber = portDropdown.value;
+        int optionNumber = portDropdown.value;
         currentPort = portDropdown.options[optionNumber].text;
 
         serial = new SerialPort(currentPort, baudRate);
@@ -242,8 +241,8 @@ public class ImageUpload : MonoBehaviour
 
         {
             seq = NextSeq();
-            SendCOBSPacket(seq, 0xA0, BitConverter.GetBytes(metaSize));
-            var r = WaitForResponse(seq, new byte[] { 0xB2, 0xB3 }, 1500);
+            SendCOBSPacket(seq, CMD_IMG_META_BEGIN, BitConverter.GetBytes(metaSize));
+            var r = WaitForResponse(seq, new byte[] { RESP_DONE, RESP_FAIL }, 1500);
             if (r.Type != ResponseType.Done) { ShowModal("Failed: IMG_META_BEGIN"); return; }
         }
 
@@ -255,26 +254,26 @@ public class ImageUpload : MonoBehaviour
             Array.Copy(metadata, i, chunk, 0, len);
 
             seq = NextSeq();
-            SendCOBSPacket(seq, 0xA1, chunk);
-            var r = WaitForResponse(seq, new byte[] { 0xB2, 0xB3 }, 1500);
+            SendCOBSPacket(seq, CMD_IMG_META_CHUNK, chunk);
+            var r = WaitForResponse(seq, new byte[] { RESP_DONE, RESP_FAIL }, 1500);
             if (r.Type != ResponseType.Done) { ShowModal($"Failed: META_CHUNK @ {i}"); return; }
         }
 
         // 3) IMG_META_SAVE
         {
             seq = NextSeq();
-            SendCOBSPacket(seq, 0xA2, Array.Empty<byte>());
-            var r = WaitForResponse(seq, new byte[] { 0xB2, 0xB3 }, 1500);
+            SendCOBSPacket(seq, CMD_IMG_META_SAVE, Array.Empty<byte>());
+            var r = WaitForResponse(seq, new byte[] { RESP_DONE, RESP_FAIL }, 1500);
             if (r.Type != ResponseType.Done) { ShowModal("Failed: IMG_META_SAVE"); return; }
         }
 
         // 4) IMG_DATA_BEGIN
-        ushort totalChunks = (ushort)rleBytes.Length;  // data_size = RLE length
+        ushort dataLength = (ushort)rleBytes.Length;  // data_size = RLE length
         {
             seq = NextSeq();
-            byte[] sizePayload = BitConverter.GetBytes(totalChunks);
-            SendCOBSPacket(seq, 0xA3, sizePayload);
-            var r = WaitForResponse(seq, new byte[] { 0xB2, 0xB3 }, 1500);
+            byte[] sizePayload = BitConverter.GetBytes(dataLength);
+            SendCOBSPacket(seq, CMD_IMG_DATA_BEGIN, sizePayload);
+            var r = WaitForResponse(seq, new byte[] { RESP_DONE, RESP_FAIL }, 1500);
             if (r.Type != ResponseType.Done) { ShowModal("Failed: IMG_DATA_BEGIN"); return; }
         }
 
@@ -286,15 +285,15 @@ public class ImageUpload : MonoBehaviour
             Array.Copy(rleBytes, i, chunk, 0, len);
 
             seq = NextSeq();
-            SendCOBSPacket(seq, 0xA4, chunk);
-            var r = WaitForResponse(seq, new byte[] { 0xB2, 0xB3 }, 1500);
+            SendCOBSPacket(seq, CMD_IMG_DATA_CHUNK, chunk);
+            var r = WaitForResponse(seq, new byte[] { RESP_DONE, RESP_FAIL }, 1500);
             if (r.Type != ResponseType.Done) { ShowModal($"Failed: DATA_CHUNK @ {i}"); return; }
         }
         // 6) IMG_DATA_SAVE
         {
             seq = NextSeq();
-            SendCOBSPacket(seq, 0xA5, Array.Empty<byte>());
-            var r = WaitForResponse(seq, new byte[] { 0xB2, 0xB3 }, 1500);
+            SendCOBSPacket(seq, CMD_IMG_DATA_SAVE, Array.Empty<byte>());
+            var r = WaitForResponse(seq, new byte[] { RESP_DONE, RESP_FAIL }, 1500);
             if (r.Type != ResponseType.Done) { ShowModal("Failed: IMG_DATA_SAVE"); return; }
         }
 
@@ -661,10 +660,10 @@ public class ImageUpload : MonoBehaviour
         {
             byte seq = NextSeq();
             byte[] payload = BitConverter.GetBytes((ushort)metaSize);
-            SendCOBSPacket(seq, 0xC0, payload); // 0xC0 = CMD_FONT_META_BEGIN
+            SendCOBSPacket(seq, CMD_FONT_META_BEGIN, payload);
 
             // Only Done (0xB2) counts as success
-            var r = WaitForResponse(seq, new byte[] { 0xB0, 0xB2 }, 2000);
+            var r = WaitForResponse(seq, new byte[] { RESP_ACK, RESP_DONE }, 2000);
             if (r.Type != ResponseType.Done)
             {
                 ShowModal("Font metadata begin failed."); return;
@@ -681,9 +680,9 @@ public class ImageUpload : MonoBehaviour
             Array.Copy(metadata, i, chunk, 0, len);
 
             byte seq = NextSeq();
-            SendCOBSPacket(seq, 0xC1, chunk);
+            SendCOBSPacket(seq, CMD_FONT_META_CHUNK, chunk);
 
-            var r = WaitForResponse(seq, new byte[] { 0xB0, 0xB2 }, 6000);
+            var r = WaitForResponse(seq, new byte[] { RESP_ACK, RESP_DONE }, 6000);
             if (r.Type != ResponseType.Done)
             {
                 ShowModal($"Font metadata chunk failed @ {i}"); return;
@@ -695,9 +694,9 @@ public class ImageUpload : MonoBehaviour
         // ------------------------------
         {
             byte seq = NextSeq();
-            SendCOBSPacket(seq, 0xC2, Array.Empty<byte>());
+            SendCOBSPacket(seq, CMD_FONT_META_SAVE, Array.Empty<byte>());
 
-            var r = WaitForResponse(seq, new byte[] { 0xB0, 0xB2 }, 1500);
+            var r = WaitForResponse(seq, new byte[] { RESP_ACK, RESP_DONE }, 1500);
             if (r.Type != ResponseType.Done)
             {
                 ShowModal("Font metadata save failed."); return;
@@ -711,9 +710,9 @@ public class ImageUpload : MonoBehaviour
             ushort total = (ushort)fontPixelData.Length;
             byte seq = NextSeq();
             byte[] payload = BitConverter.GetBytes(total);
-            SendCOBSPacket(seq, 0xC3, payload);
+            SendCOBSPacket(seq, CMD_FONT_DATA_BEGIN, payload);
 
-            var r = WaitForResponse(seq, new byte[] { 0xB0, 0xB2 }, 5000);
+            var r = WaitForResponse(seq, new byte[] { RESP_ACK, RESP_DONE }, 5000);
             if (r.Type != ResponseType.Done)
             {
                 ShowModal("Font data begin failed."); return;
@@ -730,9 +729,9 @@ public class ImageUpload : MonoBehaviour
             Array.Copy(fontPixelData, i, chunk, 0, len);
 
             byte seq = NextSeq();
-            SendCOBSPacket(seq, 0xC4, chunk);
+            SendCOBSPacket(seq, CMD_FONT_DATA_CHUNK, chunk);
 
-            var r = WaitForResponse(seq, new byte[] { 0xB0, 0xB2 }, 1500);
+            var r = WaitForResponse(seq, new byte[] { RESP_ACK, RESP_DONE }, 1500);
             if (r.Type != ResponseType.Done)
             {
                 ShowModal($"Font data chunk failed @ {i}"); return;
@@ -744,9 +743,9 @@ public class ImageUpload : MonoBehaviour
         // ------------------------------
         {
             byte seq = NextSeq();
-            SendCOBSPacket(seq, 0xC5, Array.Empty<byte>());
+            SendCOBSPacket(seq, CMD_FONT_DATA_SAVE, Array.Empty<byte>());
 
-            var r = WaitForResponse(seq, new byte[] { 0xB0, 0xB2 }, 1500);
+            var r = WaitForResponse(seq, new byte[] { RESP_ACK, RESP_DONE }, 1500);
             if (r.Type != ResponseType.Done)
             {
                 ShowModal("Font data save failed."); return;
@@ -816,14 +815,14 @@ public class ImageUpload : MonoBehaviour
 
             switch (cmd)
             {
-                case 0xB0:
+                case RESP_ACK:
                     return true;
 
-                case 0xB2:
+                case RESP_DONE:
                     ShowModal("Chip upload was successful!");
                     return true;
 
-                case 0xB3:
+                case RESP_FAIL:
                     ShowModal("The device reported a failure.");
                     return false;
 
@@ -1019,10 +1018,10 @@ public class ImageUpload : MonoBehaviour
 
         switch (cmd)
         {
-            case 0xB0: return AckResult.Ack;
-            case 0xB2: return AckResult.Done;
-            case 0xB1: return AckResult.Retry;
-            case 0xB3: return AckResult.Fail;
+            case RESP_ACK: return AckResult.Ack;
+            case RESP_DONE: return AckResult.Done;
+            case RESP_RETRY: return AckResult.Retry;
+            case RESP_FAIL: return AckResult.Fail;
             default:   return AckResult.Unexpected;
         }
     }
@@ -1071,10 +1070,10 @@ public class ImageUpload : MonoBehaviour
             ResponseType type;
             switch (respCode)
             {
-                case 0xB0: type = ResponseType.Ack;        break;
-                case 0xB2: type = ResponseType.Done;       break;
-                case 0xB1: type = ResponseType.Retry;      break;
-                case 0xB3: type = ResponseType.Fail;       break;
+                case RESP_ACK:   type = ResponseType.Ack;        break;
+                case RESP_DONE:  type = ResponseType.Done;       break;
+                case RESP_RETRY: type = ResponseType.Retry;      break;
+                case RESP_FAIL:  type = ResponseType.Fail;       break;
 
                 // Upload mode probe responses
                 case RESP_UPLOAD_MODE_OK:  type = ResponseType.UploadMode; break;
