@@ -305,7 +305,7 @@ public class Chips : MonoBehaviour
         BuildChipStringBufferFromUI();
         
 
-        if (!UploadAllStrings_New())
+        if (!UploadAllStrings())
         {
             ShowModal("String upload failed.");
             return;
@@ -374,7 +374,7 @@ public class Chips : MonoBehaviour
 
 
     }
-    private bool UploadAllStrings_New()
+    private bool UploadAllStrings()
     {
         // Build full 512-byte buffer
         BuildChipStringBufferFromUI();
@@ -1406,12 +1406,12 @@ public class Chips : MonoBehaviour
 
         var funcTable = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
-        bool inBlockATable = false;
+        bool inBlockComment = false;
         int instrAddr = 0;
 
         for (int i = 0; i < lines.Length; i++)
         {
-            string line = StripBlockComments(lines[i], ref inBlockATable);
+            string line = StripBlockComments(lines[i], ref inBlockComment);
             string trimmed = line.Trim();
             if (trimmed.Length == 0) continue;
 
@@ -1432,7 +1432,7 @@ public class Chips : MonoBehaviour
         }
 
         // 2) Pass 2: replace FUNC Fname -> FUNC 0xPACKED..., and CALL Fname -> CALL 0xADDR
-        inBlockATable = false;
+        inBlockComment = false;
         instrAddr = 0;
 
         var sbOut = new StringBuilder(normalizedInput.Length + 128);
@@ -1440,9 +1440,9 @@ public class Chips : MonoBehaviour
         for (int i = 0; i < lines.Length; i++)
         {
             string original = lines[i];
-            string tasteless = StripBlockComments(original, ref inBlockATable);
+            string stripped = StripBlockComments(original, ref inBlockComment);
 
-            string trimmed = tasteless.Trim();
+            string trimmed = stripped.Trim();
 
             // blank line survives
             if (trimmed.Length == 0)
@@ -1785,8 +1785,7 @@ public class Chips : MonoBehaviour
 
         
 
-        int portIndex = 0;
-        portIndex = portDropdown.value;
+        int portIndex = portDropdown.value;
         currentPort = portDropdown.options[portIndex].text;
 
 
@@ -1803,7 +1802,6 @@ public class Chips : MonoBehaviour
 
     public void Disconnect()
     {
-        var mgr = SerialPortManager.I;
         if (serial != null) serial.Close();
         serial = null;
         Debug.Log("Serial disconnected.");
@@ -2382,7 +2380,7 @@ public class Chips : MonoBehaviour
         }
 
         // expect 0xB9 + count bytes
-        if (frame.Length < 3 || frame[0] != 0xB9)
+        if (frame.Length < 3 || frame[0] != RESP_CHIP_COUNT)
             return 0;
 
         int payloadLen = frame.Length - 3;
@@ -3529,7 +3527,7 @@ public class Chips : MonoBehaviour
             .Replace("\r", "\n")
             .Split('\n');
 
-        // STEP 0: strip /* ... */ block comments (multi-line supported)
+        // strip /* ... */ block comments (multi-line supported)
         bool inComment = false;
         for (int i = 0; i < lines.Length; i++)
             lines[i] = StripBlockComments(lines[i], ref inComment);
@@ -3838,7 +3836,6 @@ public class Chips : MonoBehaviour
         byte major = r.Payload[3];
         byte minor = r.Payload[2];
         byte build = r.Payload[1];
-        byte respcode = r.Payload[0];
 
         return $"{major}.{minor}.{build}";
     }
