@@ -13,7 +13,7 @@ public class DisplayOpcodeColorizer : MonoBehaviour
     public TMP_InputField source;       // editable logic
     public TMP_InputField display;      // colored output (readOnly)
     public TMP_Text lineNumbersText;   // optional (old)
-    public TMP_InputField lineNumbersInput; // NEW: read-only gutter aligned like the display
+    public TMP_InputField lineNumbersInput; // read-only gutter aligned like the display
     public bool showLineNumbers = true;
     public string opcodeColorHex = "#4FC3F7";   // light blue
     public string registerColorHex = "#B39DDB"; // violet
@@ -53,7 +53,7 @@ public class DisplayOpcodeColorizer : MonoBehaviour
 
 
     public TMP_Text errorStatus;            // (legacy) status text
-    public TMP_InputField errorStatus2;     // NEW: the HUGE INPUT FIELD (allows selectable/copyable text)
+    public TMP_InputField errorStatus2;     // the HUGE INPUT FIELD (allows selectable/copyable text)
 
     private string _pendingRaw = "";
 
@@ -104,7 +104,7 @@ public class DisplayOpcodeColorizer : MonoBehaviour
 
         string raw = _pendingRaw ?? "";
 
-        // ✅ Collect DIM names first (so colorization can mark them)
+        // Collect DIM names first (so colorization can mark them)
         _dimNames = ExtractDimNames(raw);
 
         // Colorize
@@ -288,8 +288,8 @@ public class DisplayOpcodeColorizer : MonoBehaviour
 
         for (int i = 0; i < lines.Length; i++)
         {
-            string raw2 = StripCommentsFromLine(lines[i], ref inComment);
-            GetFirstTokenAndCount(raw2, out string firstTok, out int tokenCount);
+            string stripped = StripCommentsFromLine(lines[i], ref inComment);
+            GetFirstTokenAndCount(stripped, out string firstTok, out int tokenCount);
 
             bool isOpcodeLine =
                 !string.IsNullOrEmpty(firstTok) &&
@@ -392,10 +392,10 @@ public class DisplayOpcodeColorizer : MonoBehaviour
         if (displayBackground != null)
             displayBackground.color = dark ? darkBgColor : lightBgColor;
 
-        // ✅ Text that is visible (display) must be brightened/dimmed
+        // Text that is visible (display) must be brightened/dimmed
         display.textComponent.color = dark ? darkTextColor : lightTextColor;
 
-        // ✅ Text that is visible (numbers) must be brightened/dimmed
+        // Text that is visible (numbers) must be brightened/dimmed
         if (numbersBG != null)
             numbersBG.color = dark ? darkBgColor : lightBgColor;
         if (lineNumbersInput != null)
@@ -542,7 +542,7 @@ public class DisplayOpcodeColorizer : MonoBehaviour
 
     private ValidateResult ValidateScript(string raw)
     {
-        // 💾 Local helper function
+        // Local helper function
         bool IsValidFuncName(string name)
         {
             if (string.IsNullOrEmpty(name)) return false;
@@ -571,7 +571,7 @@ public class DisplayOpcodeColorizer : MonoBehaviour
         bool inFunc = false;
         int funcStartInstr = 0;
 
-        // ✅ User-defined function tables / validation state (NEW)
+        // User-defined function tables / validation state
         var definedFuncs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var callSites = new List<(string name, int instr, int ci)>();
 
@@ -652,7 +652,7 @@ public class DisplayOpcodeColorizer : MonoBehaviour
             }
 
             // ---------------------------------------------------------------
-            // ✅ NAME TOKEN MODE: token right after FUNC or CALL must exist
+            // NAME TOKEN MODE: token right after FUNC or CALL must exist
             // and must NOT be an opcode (so missing FUNC name errors earlier)
             // ---------------------------------------------------------------
             if (expectNameToken)
@@ -746,7 +746,7 @@ public class DisplayOpcodeColorizer : MonoBehaviour
                     inFunc = true;
                     funcStartInstr = instructionNo;
 
-                    // ✅ require FUNC name
+                    // require FUNC name
                     expectNameToken = true;
                     expectNameKind = "FUNC";
                     expectNameInstr = instructionNo;
@@ -767,7 +767,7 @@ public class DisplayOpcodeColorizer : MonoBehaviour
                 }
                 else if (opU == "CALL")
                 {
-                    // ✅ require CALL name (and once-parse-only in inside-FUNC block)
+                    // require CALL name (and once-parse-only in inside-FUNC block)
                     if (inFunc) return Err(instructionNo, tokStart, "CALL inside a FUNC is not allowed.");
 
                     expectNameToken = true;
@@ -880,7 +880,7 @@ public class DisplayOpcodeColorizer : MonoBehaviour
         if (whileStack.Count > 0) return Err(whileStack.Peek(), 0, "WHILE without matching ENDWHL.");
         if (untilStack.Count > 0) return Err(untilStack.Peek(), 0, "DOUNTIL without matching ENDUNTIL.");
 
-        // ✅ CALL-to-unknown function validation (NEW)
+        // CALL-to-unknown function validation
         for (int k = 0; k < callSites.Count; k++)
         {
             var cs = callSites[k];
