@@ -42,10 +42,10 @@ public class ListBox : MonoBehaviour
         }
 
         SelectedItem = obj;
-        Image black = obj.GetComponentInChildren<Image>();
-        if (black) black.enabled = true;
-        TMP_Text asssetName = obj.GetComponentInChildren<TMP_Text>();
-        if (asssetName) OnItemSelected?.Invoke(asssetName.text);
+        Image highlight = obj.GetComponentInChildren<Image>();
+        if (highlight) highlight.enabled = true;
+        TMP_Text label = obj.GetComponentInChildren<TMP_Text>();
+        if (label) OnItemSelected?.Invoke(label.text);
     }
 
 

@@ -52,13 +52,9 @@ public class SendOpcode : MonoBehaviour
             }
         }
 
-        string gr1 = arg1.text;
-        string gr2 = arg2.text;
-        string gr3 = arg3.text;
-
-        a = ParseArg(gr1, tog1.isOn);
-        b = ParseArg(gr2, tog2.isOn);
-        c = ParseArg(gr3, tog3.isOn);
+        a = ParseArg(arg1.text, tog1.isOn);
+        b = ParseArg(arg2.text, tog2.isOn);
+        c = ParseArg(arg3.text, tog3.isOn);
         
         //Write to the coding editor
         CodeInput.text += arg_panel.OpcodeStr + " " + a + " " + b + " " + c + "\n";

@@ -194,7 +194,7 @@ public class TMP_ContextMenu : MonoBehaviour
         string sel = GetSelection();
         if (!string.IsNullOrEmpty(sel))
             GUIUtility.systemCopyBuffer = sel;
-        waitSec(200000);
+        SpinThenHide(200000);
     }
 
     private void Cut()
@@ -220,11 +220,11 @@ public class TMP_ContextMenu : MonoBehaviour
         input.caretPosition = start;
         input.selectionAnchorPosition = start;
         input.selectionFocusPosition = start;
-        waitSec(200000);
+        SpinThenHide(200000);
     }
-    private void waitSec(int num)
+    private void SpinThenHide(int spins)
     {
-        for (int i = 0; i < num; ++i) { }
+        for (int i = 0; i < spins; ++i) { }
         Hide();
 
     }
@@ -258,7 +258,7 @@ public class TMP_ContextMenu : MonoBehaviour
         input.caretPosition = newCaret;
         input.selectionAnchorPosition = newCaret;
         input.selectionFocusPosition = newCaret;
-        waitSec(200000);
+        SpinThenHide(200000);
     }
 
     private void SelectAll()
@@ -271,7 +271,7 @@ public class TMP_ContextMenu : MonoBehaviour
         input.selectionAnchorPosition = 0;
         input.selectionFocusPosition = len;
         input.caretPosition = len;
-        waitSec(200000);
+        SpinThenHide(200000);
     }
 
 
